@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 namespace Privotro.Win32 {
     sealed class ApiClient
     {
-        const string BaseUrl = "https://privotro.example";
+        static string BaseUrl { get { return Environment.GetEnvironmentVariable("PRIVOTRO_API_URL") ?? "https://privotro.example"; } }
         string accessToken;
         string refreshToken;
         readonly JavaScriptSerializer json = new JavaScriptSerializer();
