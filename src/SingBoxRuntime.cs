@@ -36,7 +36,6 @@ sealed class SingBoxRuntime
         var config = BuildConfig(link);
         string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sing-box.exe");
         if (!File.Exists(exe)) throw new FileNotFoundException("Не найден sing-box.exe в папке приложения.", exe);
-        Stop();
         Directory.CreateDirectory(stateDir);
         string path = Path.Combine(stateDir, "sing-box.json");
         File.WriteAllText(path, new JavaScriptSerializer().Serialize(config));
