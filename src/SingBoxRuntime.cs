@@ -50,8 +50,9 @@ sealed class SingBoxRuntime
             EnableRaisingEvents = true
         };
         var ended = new TaskCompletionSource<bool>();
-        core.OutputDataReceived += (_, e) => { if (e.Data != null) Log?.Invoke(e.Data); };
-        core.ErrorDataReceived += (_, e) => { if (e.Data != null) Log?.Invoke(e.Data); };
+        DataReceivedEventHandler relay = (_, e) => { if (e.Data != null) Log?.Invoke(e.Data); };
+        core.OutputDataReceived += relay;
+        core.ErrorDataReceived += relay;
         core.Exited += (_, _) => ended.TrySetResult(true);
         core.Start();
         core.BeginOutputReadLine();
