@@ -44,9 +44,9 @@ namespace Privotro.Win32
                 { "client_id", clientId }, { "redirect_uri", uri }, { "response_type", "code" },
                 { "scope", "openid email profile" }, { "state", state }, { "nonce", nonce },
                 { "code_challenge", challenge }, { "code_challenge_method", "S256" }, { "prompt", "select_account" } });
-            Process.Start(new ProcessStartInfo(authorize) { UseShellExecute = true });
             try
             {
+                Process.Start(new ProcessStartInfo(authorize) { UseShellExecute = true });
                 var accepted = server.AcceptTcpClientAsync();
                 var completed = await Task.WhenAny(accepted, Task.Delay(TimeSpan.FromMinutes(3), source.Token));
                 if (completed != accepted)

@@ -416,10 +416,12 @@ sealed class MainForm : Form
 
     /// <summary>
     /// Acts as a toggle: a running tunnel is stopped with no server call. Otherwise a device must
-    /// be selected and ready before a link is fetched.
+    /// be selected and ready before a link is fetched. While a connect is still running (the
+    /// button is disabled), a click from the tray is ignored.
     /// </summary>
     async System.Threading.Tasks.Task ToggleVpnAsync()
     {
+        if (!connect.Enabled) return;
         if (runtime.IsRunning)
         {
             runtime.Stop();

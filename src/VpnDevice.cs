@@ -20,9 +20,10 @@ sealed class VpnDevice
     public bool IsReady => !Revoked && Status == "ready";
 
     /// <summary>
-    /// Any unknown or null status shows as still being set up.
+    /// A revoked device shows as disconnected whatever its status; any unknown or null status
+    /// shows as still being set up.
     /// </summary>
-    public string StatusLabel => Status switch
+    public string StatusLabel => Revoked ? "отключено" : Status switch
     {
         "ready" => "готово",
         "expired" => "подписка закончилась",

@@ -7,7 +7,7 @@ public class VpnDeviceTests
 {
     [Theory]
     [InlineData("ready", false, true, "готово")]
-    [InlineData("ready", true, false, "готово")]
+    [InlineData("ready", true, false, "отключено")]
     [InlineData("expired", false, false, "подписка закончилась")]
     [InlineData("revoked", false, false, "отключено")]
     [InlineData("Ready", false, false, "настраивается")]
