@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace Privotro.Win32;
@@ -298,7 +299,7 @@ sealed class MainForm : Form
         Activate();
     }
 
-    async System.Threading.Tasks.Task RestoreAsync()
+    async Task RestoreAsync()
     {
         if (!api.HasSession)
         {
@@ -315,7 +316,7 @@ sealed class MainForm : Form
     /// Any failure, including a network error, disables Google sign-in silently instead of showing
     /// an error.
     /// </summary>
-    async System.Threading.Tasks.Task LoadGoogleConfigAsync()
+    async Task LoadGoogleConfigAsync()
     {
         try
         {
@@ -336,7 +337,7 @@ sealed class MainForm : Form
     /// The same button starts the flow and, while it is running, cancels it. A second click only
     /// cancels and returns.
     /// </summary>
-    async System.Threading.Tasks.Task GoogleLoginAsync()
+    async Task GoogleLoginAsync()
     {
         if (googleAuth.IsRunning)
         {
@@ -368,7 +369,7 @@ sealed class MainForm : Form
         }
     }
 
-    async System.Threading.Tasks.Task LoginAsync()
+    async Task LoginAsync()
     {
         if (string.IsNullOrWhiteSpace(code.Text))
         {
@@ -389,7 +390,7 @@ sealed class MainForm : Form
         });
     }
 
-    async System.Threading.Tasks.Task LoadDevicesAsync()
+    async Task LoadDevicesAsync()
     {
         await BusyAsync(refresh, async () =>
         {
@@ -404,7 +405,7 @@ sealed class MainForm : Form
         });
     }
 
-    async System.Threading.Tasks.Task AddDeviceAsync()
+    async Task AddDeviceAsync()
     {
         await BusyAsync(addDevice, async () =>
         {
@@ -419,7 +420,7 @@ sealed class MainForm : Form
     /// be selected and ready before a link is fetched. While a connect is still running (the
     /// button is disabled), a click from the tray is ignored.
     /// </summary>
-    async System.Threading.Tasks.Task ToggleVpnAsync()
+    async Task ToggleVpnAsync()
     {
         if (!connect.Enabled) return;
         if (runtime.IsRunning)
@@ -459,7 +460,7 @@ sealed class MainForm : Form
     /// Disables the button for the duration of the action, turns any exception into an error status
     /// plus a dialog, and always re-enables the button afterwards.
     /// </summary>
-    async System.Threading.Tasks.Task BusyAsync(Button button, Func<System.Threading.Tasks.Task> action)
+    async Task BusyAsync(Button button, Func<Task> action)
     {
         button.Enabled = false;
         try { await action(); }
